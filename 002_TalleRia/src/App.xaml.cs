@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace TalleRia;
+
+public partial class App : System.Windows.Application
+{
+}
