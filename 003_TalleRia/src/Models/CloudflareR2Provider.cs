@@ -13,6 +13,11 @@ namespace TalleRia.Models
     {
         private readonly IAmazonS3 _s3Client;
 
+        public CloudflareR2Provider(IAmazonS3 s3Client)
+        {
+            _s3Client = s3Client;
+        }
+
         public string ProviderName => "Cloudflare R2";
 
         public async Task<List<string>> ListFilesAsync(string bucketName)
@@ -27,7 +32,8 @@ namespace TalleRia.Models
             do
             {
                 response = await _s3Client.ListObjectsV2Async(request);
-                foreach (var item in response.S3Objects)
+                // AWSSDK.S3 4.x gives null rather than an empty list for an empty bucket.
+                foreach (var item in response.S3Objects ?? new List<S3Object>())
                 {
                     files.Add(item.Key);
                 }

@@ -26,7 +26,8 @@ namespace TalleRia.Services
             var credentials = new BasicAWSCredentials(accessKey?.Trim(), secretKey?.Trim());
             var config = new AmazonS3Config
             {
-                ServiceURL = $"https://{accountId?.Trim()}.r2.cloudflarestorage.com"
+                // AWS_ENDPOINT_URL_S3, when set, points the service at another S3-compatible server.
+                ServiceURL = Environment.GetEnvironmentVariable("AWS_ENDPOINT_URL_S3") ?? $"https://{accountId?.Trim()}.r2.cloudflarestorage.com"
             };
             _s3Client = new AmazonS3Client(credentials, config);
         }
@@ -34,7 +35,8 @@ namespace TalleRia.Services
         public async Task<List<S3Bucket>> ListBucketsAsync()
         {
             var response = await _s3Client.ListBucketsAsync();
-            return response.Buckets;
+            // AWSSDK.S3 4.x gives null rather than an empty list when there are no buckets.
+            return response.Buckets ?? new List<S3Bucket>();
         }
 
         /// <summary>
