@@ -2,9 +2,7 @@ using Amazon.S3;
 using Amazon.S3.Model;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using TalleRia.Model;
 using System.Runtime.CompilerServices;
-using TalleRia.Core.Models;
 using TalleRia.Core.Services;
 using System.Windows;
 
