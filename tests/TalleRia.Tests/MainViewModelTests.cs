@@ -28,6 +28,83 @@ namespace TalleRia.Tests
             Assert.Equal("secret", new MainViewModel().SecretAccessKey);
         }
 
+        private static async Task<MainViewModel> ConnectedViewModelAsync()
+        {
+            WriteConfig();
+            var vm = new MainViewModel();
+            await vm.RefreshCommand.ExecuteAsync(null);
+            return vm;
+        }
+
+        private static async Task UploadAsync(MainViewModel vm, string bucket, string name, int size)
+        {
+            string file = Path.Combine(NewFolder(), name);
+            File.WriteAllBytes(file, Enumerable.Range(0, size).Select(i => (byte)i).ToArray());
+            vm.SelectedBucket = vm.Buckets.Single(b => b.BucketName == bucket);
+            vm.RequestFileBrowse = () => file;
+            await vm.UploadFileCommand.ExecuteAsync(null);
+        }
+
+        [Fact]
+        public async Task BucketsAndObjectsAreManagedAndCounted()
+        {
+            await ResetR2Async();
+            var vm = await ConnectedViewModelAsync();
+            vm.ClearLogsCommand.Execute(null);
+            foreach (string name in new[] { "first-bucket", "second-bucket" })
+            {
+                vm.NewBucketName = name;
+                await vm.CreateBucketCommand.ExecuteAsync(null);
+            }
+            await UploadAsync(vm, "first-bucket", "a.bin", 1000);
+            await UploadAsync(vm, "second-bucket", "b.bin", 536);
+
+            Assert.Equal(2, vm.Stats.TotalBuckets);
+            Assert.Equal(2, vm.Stats.TotalFiles);
+            Assert.Equal("1.5 KB", vm.Stats.StorageUsed);
+            Assert.Equal("4", vm.Stats.TotalRequests);
+
+            vm.SelectedObject = vm.Objects.Single();
+            string downloadPath = Path.Combine(NewFolder(), "copy.bin");
+            vm.RequestFileSave = name => name == "b.bin" ? downloadPath : string.Empty;
+            await vm.DownloadFileCommand.ExecuteAsync(null);
+            Assert.Equal(Enumerable.Range(0, 536).Select(i => (byte)i), File.ReadAllBytes(downloadPath));
+
+            await vm.DeleteObjectCommand.ExecuteAsync(null);
+            Assert.Empty(vm.Objects);
+            await vm.DeleteBucketCommand.ExecuteAsync(null);
+            Assert.Equal("first-bucket", vm.Buckets.Single().BucketName);
+            Assert.Equal(new[] { "Delete Bucket", "Delete Object", "Download" }, vm.Logs.Take(3).Select(l => l.Action));
+
+            vm.ClearLogsCommand.Execute(null);
+            Assert.Empty(vm.Logs);
+        }
+
+        [Fact]
+        public async Task RefusedAndFailedActionsChangeNothing()
+        {
+            var vm = await ConnectedViewModelAsync();
+            int buckets = vm.Buckets.Count;
+
+            vm.NewBucketName = " ";
+            await vm.CreateBucketCommand.ExecuteAsync(null);
+            Assert.Equal("Please enter a bucket name.", vm.StatusMessage);
+
+            vm.NewBucketName = "x";
+            await vm.CreateBucketCommand.ExecuteAsync(null);
+            Assert.Equal("Failed", vm.Logs.First().Status);
+            Assert.NotEmpty(vm.Logs.First().ErrorMessage);
+            Assert.Equal(buckets, vm.Buckets.Count);
+
+            vm.NewBucketName = "cancel-bucket";
+            await vm.CreateBucketCommand.ExecuteAsync(null);
+            vm.SelectedBucket = vm.Buckets.Single(b => b.BucketName == "cancel-bucket");
+            vm.RequestFileBrowse = () => string.Empty;
+            await vm.UploadFileCommand.ExecuteAsync(null);
+            await vm.RefreshCommand.ExecuteAsync(null);
+            Assert.Empty(vm.Objects);
+        }
+
         [Fact]
         public void EmptyFieldIsRefused()
         {

@@ -28,6 +28,16 @@ namespace TalleRia.Tests
             return bucket;
         }
 
+        /// <summary>
+        /// Empties the R2 stand-in, for tests that count every bucket.
+        /// </summary>
+        public static async Task ResetR2Async()
+        {
+            using var client = new HttpClient();
+            var response = await client.PostAsync(Environment.GetEnvironmentVariable("AWS_ENDPOINT_URL_S3") + "/moto-api/reset", null);
+            response.EnsureSuccessStatusCode();
+        }
+
         public static string NewFolder()
         {
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));

@@ -1,9 +1,12 @@
+using Amazon.S3.Model;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
+using System.Collections.ObjectModel;
 using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using TalleRia.Models;
 using TalleRia.Services;
 
 namespace TalleRia.ViewModel
@@ -15,6 +18,7 @@ namespace TalleRia.ViewModel
     public class MainViewModel : ObservableObject
     {
         private readonly string _configFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.dat");
+        private readonly AuditLogService _auditLogService = new AuditLogService();
         private R2StorageService? _r2Service;
 
         public Func<string>? RequestFileBrowse { get; set; }
@@ -22,15 +26,31 @@ namespace TalleRia.ViewModel
         public Func<string>? RequestFolderBrowse { get; set; }
 
         public IRelayCommand ToggleSettingsCommand { get; }
-        public IRelayCommand SaveSettingsCommand { get; }
+        public IAsyncRelayCommand SaveSettingsCommand { get; }
+        public IAsyncRelayCommand RefreshCommand { get; }
+        public IAsyncRelayCommand CreateBucketCommand { get; }
+        public IAsyncRelayCommand DeleteBucketCommand { get; }
+        public IAsyncRelayCommand UploadFileCommand { get; }
+        public IAsyncRelayCommand DownloadFileCommand { get; }
+        public IAsyncRelayCommand DeleteObjectCommand { get; }
+        public IRelayCommand ClearLogsCommand { get; }
 
         public MainViewModel()
         {
             ToggleSettingsCommand = new RelayCommand(() => IsSettingsVisible = !IsSettingsVisible);
-            SaveSettingsCommand = new RelayCommand(SaveSettings);
+            SaveSettingsCommand = new AsyncRelayCommand(SaveSettingsAsync);
+            RefreshCommand = new AsyncRelayCommand(RefreshAsync);
+            CreateBucketCommand = new AsyncRelayCommand(CreateBucketAsync);
+            DeleteBucketCommand = new AsyncRelayCommand(DeleteBucketAsync);
+            UploadFileCommand = new AsyncRelayCommand(UploadFileAsync);
+            DownloadFileCommand = new AsyncRelayCommand(DownloadFileAsync);
+            DeleteObjectCommand = new AsyncRelayCommand(DeleteObjectAsync);
+            ClearLogsCommand = new RelayCommand(ClearLogs);
 
             LoadSettings();
         }
+
+        public DashboardStats Stats { get; } = new DashboardStats();
 
         private string _accountId = string.Empty;
         public string AccountId
@@ -51,6 +71,57 @@ namespace TalleRia.ViewModel
         {
             get => _secretAccessKey;
             set => SetProperty(ref _secretAccessKey, value);
+        }
+
+        private ObservableCollection<S3Bucket> _buckets = new ObservableCollection<S3Bucket>();
+        public ObservableCollection<S3Bucket> Buckets
+        {
+            get => _buckets;
+            set => SetProperty(ref _buckets, value);
+        }
+
+        private S3Bucket? _selectedBucket;
+        /// <summary>
+        /// Selecting a bucket lists its objects.
+        /// </summary>
+        public S3Bucket? SelectedBucket
+        {
+            get => _selectedBucket;
+            set
+            {
+                if (SetProperty(ref _selectedBucket, value))
+                {
+                    _ = LoadObjectsAsync();
+                }
+            }
+        }
+
+        private string _newBucketName = string.Empty;
+        public string NewBucketName
+        {
+            get => _newBucketName;
+            set => SetProperty(ref _newBucketName, value);
+        }
+
+        private ObservableCollection<S3Object> _objects = new ObservableCollection<S3Object>();
+        public ObservableCollection<S3Object> Objects
+        {
+            get => _objects;
+            set => SetProperty(ref _objects, value);
+        }
+
+        private S3Object? _selectedObject;
+        public S3Object? SelectedObject
+        {
+            get => _selectedObject;
+            set => SetProperty(ref _selectedObject, value);
+        }
+
+        private ObservableCollection<AuditLogEntry> _logs = new ObservableCollection<AuditLogEntry>();
+        public ObservableCollection<AuditLogEntry> Logs
+        {
+            get => _logs;
+            set => SetProperty(ref _logs, value);
         }
 
         private bool _isSettingsVisible;
@@ -87,6 +158,7 @@ namespace TalleRia.ViewModel
                 AccessKey = doc.RootElement.GetProperty("AccessKey").GetString() ?? "";
                 SecretAccessKey = doc.RootElement.GetProperty("SecretAccessKey").GetString() ?? "";
                 Connect();
+                RefreshCommand.Execute(null);
             }
             catch (Exception ex)
             {
@@ -99,7 +171,7 @@ namespace TalleRia.ViewModel
         /// Writes the three values to config.dat, protected for the current user, where the
         /// backend reads them, then connects with them.
         /// </summary>
-        private void SaveSettings()
+        private async Task SaveSettingsAsync()
         {
             if (string.IsNullOrWhiteSpace(AccountId) || string.IsNullOrWhiteSpace(AccessKey) || string.IsNullOrWhiteSpace(SecretAccessKey))
             {
@@ -112,11 +184,181 @@ namespace TalleRia.ViewModel
             IsSettingsVisible = false;
             StatusMessage = "Settings saved.";
             Connect();
+            await RefreshAsync();
         }
 
         private void Connect()
         {
             _r2Service = new R2StorageService(AccountId, AccessKey, SecretAccessKey);
+        }
+
+        /// <summary>
+        /// Reloads the buckets, the selected bucket's objects, the figures and the audit log.
+        /// </summary>
+        private async Task RefreshAsync()
+        {
+            Logs = new ObservableCollection<AuditLogEntry>(_auditLogService.GetLogs());
+            Stats.TotalRequests = Logs.Count.ToString();
+            if (_r2Service == null)
+            {
+                return;
+            }
+
+            try
+            {
+                // The name is read before the list is replaced, since the view clears its
+                // selection when its items change.
+                string? selectedName = SelectedBucket?.BucketName;
+                var buckets = await _r2Service.ListBucketsAsync();
+                int totalFiles = 0;
+                long totalBytes = 0;
+                foreach (var bucket in buckets)
+                {
+                    var objects = await _r2Service.ListObjectsAsync(bucket.BucketName);
+                    totalFiles += objects.Count;
+                    totalBytes += objects.Sum(o => o.Size ?? 0);
+                }
+
+                Buckets = new ObservableCollection<S3Bucket>(buckets);
+                _selectedBucket = buckets.FirstOrDefault(b => b.BucketName == selectedName);
+                OnPropertyChanged(nameof(SelectedBucket));
+                Stats.TotalBuckets = buckets.Count;
+                Stats.TotalFiles = totalFiles;
+                Stats.StorageUsed = FormatSize(totalBytes);
+                await LoadObjectsAsync();
+            }
+            catch (Exception ex)
+            {
+                StatusMessage = "Refresh failed: " + ex.Message;
+            }
+        }
+
+        private async Task LoadObjectsAsync()
+        {
+            var bucket = SelectedBucket;
+            Objects = _r2Service == null || bucket == null
+                ? new ObservableCollection<S3Object>()
+                : new ObservableCollection<S3Object>(await _r2Service.ListObjectsAsync(bucket.BucketName));
+        }
+
+        /// <summary>
+        /// Sizes in steps of 1024: "512 B", "1.5 KB", "2.0 MB", up to TB.
+        /// </summary>
+        private static string FormatSize(long bytes)
+        {
+            string[] units = { "B", "KB", "MB", "GB", "TB" };
+            double size = bytes;
+            int unit = 0;
+            while (size >= 1024 && unit < units.Length - 1)
+            {
+                size /= 1024;
+                unit++;
+            }
+            return unit == 0 ? $"{bytes} B" : $"{size:0.0} {units[unit]}";
+        }
+
+        /// <summary>
+        /// Runs one R2 action, logs it to the audit log as Success or Failed with the error's
+        /// message, shows the outcome and refreshes. No R2 error escapes.
+        /// </summary>
+        private async Task RunActionAsync(string action, string target, Func<R2StorageService, Task<bool>> work)
+        {
+            if (_r2Service == null)
+            {
+                StatusMessage = "Please save the R2 settings first.";
+                return;
+            }
+
+            string status = "Failed";
+            string error = string.Empty;
+            try
+            {
+                if (await work(_r2Service))
+                {
+                    status = "Success";
+                }
+            }
+            catch (Exception ex)
+            {
+                error = ex.Message;
+            }
+
+            await _auditLogService.LogActionAsync(action, target, status, error);
+            StatusMessage = status == "Success" ? $"{action} succeeded: {target}" : $"{action} failed: {target} {error}";
+            await RefreshAsync();
+        }
+
+        private async Task CreateBucketAsync()
+        {
+            string name = NewBucketName.Trim();
+            if (string.IsNullOrEmpty(name))
+            {
+                StatusMessage = "Please enter a bucket name.";
+                return;
+            }
+            await RunActionAsync("Create Bucket", name, r2 => r2.CreateBucketAsync(name));
+        }
+
+        private async Task DeleteBucketAsync()
+        {
+            if (SelectedBucket is not S3Bucket bucket)
+            {
+                StatusMessage = "Please select a bucket.";
+                return;
+            }
+            await RunActionAsync("Delete Bucket", bucket.BucketName, r2 => r2.DeleteBucketAsync(bucket.BucketName));
+        }
+
+        /// <summary>
+        /// Uploads the file picked in the dialog under its file name; a cancelled dialog uploads
+        /// nothing.
+        /// </summary>
+        private async Task UploadFileAsync()
+        {
+            if (SelectedBucket is not S3Bucket bucket)
+            {
+                StatusMessage = "Please select a bucket.";
+                return;
+            }
+            string filePath = RequestFileBrowse?.Invoke() ?? string.Empty;
+            if (string.IsNullOrEmpty(filePath))
+            {
+                return;
+            }
+            string key = Path.GetFileName(filePath);
+            await RunActionAsync("Upload", key, r2 => r2.UploadFileAsync(bucket.BucketName, key, filePath));
+        }
+
+        private async Task DownloadFileAsync()
+        {
+            if (SelectedBucket is not S3Bucket bucket || SelectedObject is not S3Object item)
+            {
+                StatusMessage = "Please select an object.";
+                return;
+            }
+            string downloadPath = RequestFileSave?.Invoke(Path.GetFileName(item.Key)) ?? string.Empty;
+            if (string.IsNullOrEmpty(downloadPath))
+            {
+                return;
+            }
+            await RunActionAsync("Download", item.Key, r2 => r2.DownloadObjectAsync(bucket.BucketName, item.Key, downloadPath));
+        }
+
+        private async Task DeleteObjectAsync()
+        {
+            if (SelectedBucket is not S3Bucket bucket || SelectedObject is not S3Object item)
+            {
+                StatusMessage = "Please select an object.";
+                return;
+            }
+            await RunActionAsync("Delete Object", item.Key, r2 => r2.DeleteObjectAsync(bucket.BucketName, item.Key));
+        }
+
+        private void ClearLogs()
+        {
+            _auditLogService.ClearLogs();
+            Logs = new ObservableCollection<AuditLogEntry>();
+            Stats.TotalRequests = "0";
         }
     }
 }
