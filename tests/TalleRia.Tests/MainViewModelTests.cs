@@ -1,4 +1,5 @@
 using TalleRia.Core.Services;
+using TalleRia.Models;
 using TalleRia.ViewModel;
 using Xunit;
 using static TalleRia.Tests.TestSupport;
@@ -103,6 +104,44 @@ namespace TalleRia.Tests
             await vm.UploadFileCommand.ExecuteAsync(null);
             await vm.RefreshCommand.ExecuteAsync(null);
             Assert.Empty(vm.Objects);
+        }
+
+        [Fact]
+        public async Task JobMadeInTheWindowRunsAndIsManaged()
+        {
+            var vm = await ConnectedViewModelAsync();
+            string folder = NewFolder();
+            File.WriteAllText(Path.Combine(folder, "a.txt"), "job data");
+            string bucket = await NewBucketAsync();
+            await vm.RefreshCommand.ExecuteAsync(null);
+
+            vm.DestinationKey = "backup";
+            vm.SelectedBucket = vm.Buckets.Single(b => b.BucketName == bucket);
+            await vm.CreateJobCommand.ExecuteAsync(null);
+            Assert.Equal("Please choose a source, a bucket and a destination key.", vm.StatusMessage);
+
+            vm.RequestFolderBrowse = () => folder;
+            vm.BrowseSourceFolderCommand.Execute(null);
+            vm.ScheduleType = ScheduleType.Weekly;
+            vm.WeekDays[DayOfWeek.Tuesday] = true;
+            await vm.CreateJobCommand.ExecuteAsync(null);
+
+            var job = vm.Jobs.Single(j => j.SourceFilePath == folder);
+            var stored = JobManager.GetJob(job.Id)!;
+            Assert.Equal(ScheduleType.Weekly, stored.ScheduleData!.ScheduleType);
+            Assert.Equal(new[] { DayOfWeek.Tuesday }, stored.ScheduleData.SelectedWeekDays);
+            RunBackend("--jobId", job.Id);
+            Assert.Equal("Completed", JobManager.GetJob(job.Id)!.Status);
+            Assert.Equal("job data"u8.ToArray(), await DownloadAsync(bucket, "backup/a.txt"));
+
+            vm.SelectedJob = job;
+            await vm.PauseJobCommand.ExecuteAsync(null);
+            Assert.Equal("Paused", JobManager.GetJob(job.Id)!.Status);
+            await vm.ResumeJobCommand.ExecuteAsync(null);
+            Assert.Equal("Scheduled", vm.Jobs.Single(j => j.Id == job.Id).Status);
+            await vm.DeleteJobCommand.ExecuteAsync(null);
+            Assert.Null(JobManager.GetJob(job.Id));
+            Assert.Equal("Delete Job", vm.Logs.First().Action);
         }
 
         [Fact]

@@ -6,6 +6,7 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using TalleRia.Core.Services;
 using TalleRia.Models;
 using TalleRia.Services;
 
@@ -34,6 +35,14 @@ namespace TalleRia.ViewModel
         public IAsyncRelayCommand DownloadFileCommand { get; }
         public IAsyncRelayCommand DeleteObjectCommand { get; }
         public IRelayCommand ClearLogsCommand { get; }
+        public IRelayCommand BrowseSourceFileCommand { get; }
+        public IRelayCommand BrowseSourceFolderCommand { get; }
+        public IAsyncRelayCommand CreateJobCommand { get; }
+        public IAsyncRelayCommand RunJobNowCommand { get; }
+        public IAsyncRelayCommand PauseJobCommand { get; }
+        public IAsyncRelayCommand ResumeJobCommand { get; }
+        public IAsyncRelayCommand StopJobCommand { get; }
+        public IAsyncRelayCommand DeleteJobCommand { get; }
 
         public MainViewModel()
         {
@@ -46,6 +55,14 @@ namespace TalleRia.ViewModel
             DownloadFileCommand = new AsyncRelayCommand(DownloadFileAsync);
             DeleteObjectCommand = new AsyncRelayCommand(DeleteObjectAsync);
             ClearLogsCommand = new RelayCommand(ClearLogs);
+            BrowseSourceFileCommand = new RelayCommand(() => SourcePath = RequestFileBrowse?.Invoke() ?? string.Empty);
+            BrowseSourceFolderCommand = new RelayCommand(() => SourcePath = RequestFolderBrowse?.Invoke() ?? string.Empty);
+            CreateJobCommand = new AsyncRelayCommand(CreateJobAsync);
+            RunJobNowCommand = new AsyncRelayCommand(() => RunJobActionAsync("Run Job", SchedulingService.RunJobNow));
+            PauseJobCommand = new AsyncRelayCommand(() => RunJobActionAsync("Pause Job", SchedulingService.PauseJob));
+            ResumeJobCommand = new AsyncRelayCommand(() => RunJobActionAsync("Resume Job", SchedulingService.ResumeJob));
+            StopJobCommand = new AsyncRelayCommand(() => RunJobActionAsync("Stop Job", SchedulingService.StopJob));
+            DeleteJobCommand = new AsyncRelayCommand(() => RunJobActionAsync("Delete Job", DeleteJob));
 
             LoadSettings();
         }
@@ -124,6 +141,90 @@ namespace TalleRia.ViewModel
             set => SetProperty(ref _logs, value);
         }
 
+        private ObservableCollection<ScheduledJob> _jobs = new ObservableCollection<ScheduledJob>();
+        public ObservableCollection<ScheduledJob> Jobs
+        {
+            get => _jobs;
+            set => SetProperty(ref _jobs, value);
+        }
+
+        private ScheduledJob? _selectedJob;
+        public ScheduledJob? SelectedJob
+        {
+            get => _selectedJob;
+            set => SetProperty(ref _selectedJob, value);
+        }
+
+        private string _sourcePath = string.Empty;
+        public string SourcePath
+        {
+            get => _sourcePath;
+            set => SetProperty(ref _sourcePath, value);
+        }
+
+        private string _destinationKey = string.Empty;
+        public string DestinationKey
+        {
+            get => _destinationKey;
+            set => SetProperty(ref _destinationKey, value);
+        }
+
+        private bool _isImmediateMode;
+        public bool IsImmediateMode
+        {
+            get => _isImmediateMode;
+            set => SetProperty(ref _isImmediateMode, value);
+        }
+
+        public ScheduleType[] ScheduleTypes { get; } = Enum.GetValues<ScheduleType>();
+
+        private ScheduleType _scheduleType;
+        public ScheduleType ScheduleType
+        {
+            get => _scheduleType;
+            set => SetProperty(ref _scheduleType, value);
+        }
+
+        private DateTime _startDateTime = DateTime.Now;
+        public DateTime StartDateTime
+        {
+            get => _startDateTime;
+            set => SetProperty(ref _startDateTime, value);
+        }
+
+        private int _daysInterval = 1;
+        public int DaysInterval
+        {
+            get => _daysInterval;
+            set => SetProperty(ref _daysInterval, value);
+        }
+
+        private int _weeklyInterval = 1;
+        public int WeeklyInterval
+        {
+            get => _weeklyInterval;
+            set => SetProperty(ref _weeklyInterval, value);
+        }
+
+        /// <summary>
+        /// One check box a week day; the checked ones become SelectedWeekDays.
+        /// </summary>
+        public Dictionary<DayOfWeek, bool> WeekDays { get; } = Enum.GetValues<DayOfWeek>().ToDictionary(day => day, day => false);
+
+        private int _monthlyDay = 1;
+        public int MonthlyDay
+        {
+            get => _monthlyDay;
+            set => SetProperty(ref _monthlyDay, value);
+        }
+
+        private DateTime? _expireDateTime;
+        public DateTime? ExpireDateTime
+        {
+            get => _expireDateTime;
+            set => SetProperty(ref _expireDateTime, value);
+        }
+
         private bool _isSettingsVisible;
         public bool IsSettingsVisible
         {
@@ -197,6 +298,10 @@ namespace TalleRia.ViewModel
         /// </summary>
         private async Task RefreshAsync()
         {
+            string? selectedJobId = SelectedJob?.Id;
+            Jobs = new ObservableCollection<ScheduledJob>(JobManager.LoadJobs());
+            _selectedJob = Jobs.FirstOrDefault(j => j.Id == selectedJobId);
+            OnPropertyChanged(nameof(SelectedJob));
             Logs = new ObservableCollection<AuditLogEntry>(_auditLogService.GetLogs());
             Stats.TotalRequests = Logs.Count.ToString();
             if (_r2Service == null)
@@ -257,23 +362,27 @@ namespace TalleRia.ViewModel
             return unit == 0 ? $"{bytes} B" : $"{size:0.0} {units[unit]}";
         }
 
-        /// <summary>
-        /// Runs one R2 action, logs it to the audit log as Success or Failed with the error's
-        /// message, shows the outcome and refreshes. No R2 error escapes.
-        /// </summary>
-        private async Task RunActionAsync(string action, string target, Func<R2StorageService, Task<bool>> work)
+        private Task RunActionAsync(string action, string target, Func<R2StorageService, Task<bool>> work)
         {
-            if (_r2Service == null)
+            if (_r2Service is not R2StorageService r2Service)
             {
                 StatusMessage = "Please save the R2 settings first.";
-                return;
+                return Task.CompletedTask;
             }
+            return RunActionAsync(action, target, () => work(r2Service));
+        }
 
+        /// <summary>
+        /// Runs one action, logs it to the audit log as Success or Failed with the error's
+        /// message, shows the outcome and refreshes. No error escapes.
+        /// </summary>
+        private async Task RunActionAsync(string action, string target, Func<Task<bool>> work)
+        {
             string status = "Failed";
             string error = string.Empty;
             try
             {
-                if (await work(_r2Service))
+                if (await work())
                 {
                     status = "Success";
                 }
@@ -352,6 +461,78 @@ namespace TalleRia.ViewModel
                 return;
             }
             await RunActionAsync("Delete Object", item.Key, r2 => r2.DeleteObjectAsync(bucket.BucketName, item.Key));
+        }
+
+        /// <summary>
+        /// Stores a new job made from the form and hands it to Task Scheduler: an immediate job is
+        /// started at once, any other is registered with its schedule.
+        /// </summary>
+        private async Task CreateJobAsync()
+        {
+            if (string.IsNullOrWhiteSpace(SourcePath) || SelectedBucket == null || string.IsNullOrWhiteSpace(DestinationKey))
+            {
+                StatusMessage = "Please choose a source, a bucket and a destination key.";
+                return;
+            }
+
+            var job = new ScheduledJob
+            {
+                Id = Guid.NewGuid().ToString(),
+                Status = "Scheduled",
+                SourceFilePath = SourcePath,
+                DestinationBucket = SelectedBucket.BucketName,
+                DestinationKey = DestinationKey,
+                IsImmediateMode = IsImmediateMode,
+                ScheduledTime = IsImmediateMode ? DateTime.Now : StartDateTime,
+                ScheduleData = new ScheduleData
+                {
+                    ScheduleType = ScheduleType,
+                    StartDateTime = StartDateTime,
+                    DaysInterval = DaysInterval,
+                    WeeklyInterval = WeeklyInterval,
+                    MonthlyDay = MonthlyDay,
+                    SelectedWeekDays = WeekDays.Where(day => day.Value).Select(day => day.Key).ToList(),
+                    ExpireDateTime = ExpireDateTime
+                }
+            };
+
+            await RunActionAsync("Create Job", job.SourceFilePath, () =>
+            {
+                var jobs = JobManager.LoadJobs();
+                jobs.Add(job);
+                JobManager.SaveJobs(jobs);
+                if (job.IsImmediateMode)
+                {
+                    SchedulingService.CreateJob(job, null, null);
+                }
+                else
+                {
+                    SchedulingService.ScheduleJob(job);
+                }
+                return Task.FromResult(true);
+            });
+        }
+
+        private async Task RunJobActionAsync(string action, Action<string> jobAction)
+        {
+            if (SelectedJob is not ScheduledJob job)
+            {
+                StatusMessage = "Please select a job.";
+                return;
+            }
+            await RunActionAsync(action, job.SourceFilePath, () =>
+            {
+                jobAction(job.Id);
+                return Task.FromResult(true);
+            });
+        }
+
+        private static void DeleteJob(string jobId)
+        {
+            SchedulingService.DeleteJob(jobId);
+            var jobs = JobManager.LoadJobs();
+            jobs.RemoveAll(j => j.Id == jobId);
+            JobManager.SaveJobs(jobs);
         }
 
         private void ClearLogs()
