@@ -55,8 +55,8 @@ namespace TalleRia.ViewModel
             DownloadFileCommand = new AsyncRelayCommand(DownloadFileAsync);
             DeleteObjectCommand = new AsyncRelayCommand(DeleteObjectAsync);
             ClearLogsCommand = new RelayCommand(ClearLogs);
-            BrowseSourceFileCommand = new RelayCommand(() => SourcePath = RequestFileBrowse?.Invoke() ?? string.Empty);
-            BrowseSourceFolderCommand = new RelayCommand(() => SourcePath = RequestFolderBrowse?.Invoke() ?? string.Empty);
+            BrowseSourceFileCommand = new RelayCommand(() => BrowseSource(RequestFileBrowse));
+            BrowseSourceFolderCommand = new RelayCommand(() => BrowseSource(RequestFolderBrowse));
             CreateJobCommand = new AsyncRelayCommand(CreateJobAsync);
             RunJobNowCommand = new AsyncRelayCommand(() => RunJobActionAsync("Run Job", SchedulingService.RunJobNow));
             PauseJobCommand = new AsyncRelayCommand(() => RunJobActionAsync("Pause Job", SchedulingService.PauseJob));
@@ -511,6 +511,15 @@ namespace TalleRia.ViewModel
                 }
                 return Task.FromResult(true);
             });
+        }
+
+        private void BrowseSource(Func<string>? request)
+        {
+            string path = request?.Invoke() ?? string.Empty;
+            if (!string.IsNullOrEmpty(path))
+            {
+                SourcePath = path;
+            }
         }
 
         private async Task RunJobActionAsync(string action, Action<string> jobAction)
