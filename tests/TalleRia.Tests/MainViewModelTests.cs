@@ -125,6 +125,8 @@ namespace TalleRia.Tests
             vm.ScheduleType = ScheduleType.Weekly;
             vm.WeekDays[DayOfWeek.Tuesday] = true;
             await vm.CreateJobCommand.ExecuteAsync(null);
+            // Task Scheduler is absent here, so the registration fails and the window must say so.
+            Assert.Equal("Failed", vm.Logs.First().Status);
 
             var job = vm.Jobs.Single(j => j.SourceFilePath == folder);
             var stored = JobManager.GetJob(job.Id)!;
@@ -142,6 +144,10 @@ namespace TalleRia.Tests
             await vm.DeleteJobCommand.ExecuteAsync(null);
             Assert.Null(JobManager.GetJob(job.Id));
             Assert.Equal("Delete Job", vm.Logs.First().Action);
+
+            vm.IsImmediateMode = true;
+            await vm.CreateJobCommand.ExecuteAsync(null);
+            Assert.Equal(("Create Job", "Failed"), (vm.Logs.First().Action, vm.Logs.First().Status));
         }
 
         [Fact]

@@ -208,12 +208,12 @@ namespace TalleRia.Services
                 }
                 catch (Exception ex)
                 {
+                    throw;
                 }               
             }            
             else
             {
-                // Any registration failure is swallowed, so the caller cannot tell whether a task
-                // exists.
+                // Any registration failure reaches the caller, which then knows no task exists.
                 CreateJobTaskInTaskSchedular(job, jobTrigger, maxTime);
             }
             
@@ -267,11 +267,13 @@ namespace TalleRia.Services
             }
             catch (Exception ex)
             {
+                throw;
             }
         }
         /// <summary>
         /// Runs the backend as a normal child process of this app, bypassing Task Scheduler. The
-        /// registered task's state never shows this run, so StopJob cannot stop it.
+        /// registered task's state never shows this run, so StopJob cannot stop it. A missing
+        /// backend or a failed start reaches the caller.
         /// </summary>
         public static void RunJobNow(string jobId)
         {
@@ -280,10 +282,9 @@ namespace TalleRia.Services
                 // Start the backend executable directly instead of relying on
                 // Task Scheduler.
                 string backendExe = SchedulingService.GetBackendExePath();
-                // A missing backend is silently ignored.
                 if (!File.Exists(backendExe))
                 {
-                    return;
+                    throw new FileNotFoundException("The backend executable was not found.", backendExe);
                 }
 
                 var startInfo = new ProcessStartInfo
@@ -299,7 +300,7 @@ namespace TalleRia.Services
             }
             catch (Exception ex)
             {
-                // Fail silently.
+                throw;
             }
         }
         public static void StopJob(string jobId)
@@ -346,6 +347,7 @@ namespace TalleRia.Services
             }
             catch
             {
+                throw;
             }
         }
         
@@ -366,7 +368,8 @@ namespace TalleRia.Services
 
                 // Signal resume via ManualResetEvent
                 string pauseEventName = $"Global\\SolrevoJob_{jobId}_PauseEvent";
-                using (var pauseEvent = new System.Threading.EventWaitHandle(initialState: true, System.Threading.EventResetMode.ManualReset, pauseEventName))
+                bool createdNew;
+                using (var pauseEvent = new System.Threading.EventWaitHandle(initialState: true, System.Threading.EventResetMode.ManualReset, pauseEventName, out createdNew))
                 {
                     pauseEvent.Set(); // Signal: resume requested
                 }
@@ -376,9 +379,9 @@ namespace TalleRia.Services
                 {
                     string taskName = "Solrevo_Cloudflare_Upload_" + jobId;
                     var task = ts.GetTask(taskName);
-                    // Running is only requested when the task is idle, so a resumed run is not
-                    // started twice.
-                    if (task != null && task.State != TaskState.Running)
+                    // Running is only requested when the task is idle and no backend holds the
+                    // event, as one started by RunJobNow does, so a resumed run is not started twice.
+                    if (task != null && task.State != TaskState.Running && createdNew)
                     {
                         // Check if scheduled time has passed
                         if (job != null && job.ScheduledTime <= DateTime.Now)
@@ -390,6 +393,7 @@ namespace TalleRia.Services
             }
             catch
             {
+                throw;
             }
         }
         public static void DeleteJob(string jobId)

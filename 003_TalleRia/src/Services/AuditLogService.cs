@@ -41,8 +41,11 @@ namespace TalleRia.Services
         {
             try
             {
-                var json = JsonSerializer.Serialize(_logs, new JsonSerializerOptions { WriteIndented = true });
-                File.WriteAllText(_logFilePath, json);
+                lock (_logs)
+                {
+                    var json = JsonSerializer.Serialize(_logs, new JsonSerializerOptions { WriteIndented = true });
+                    File.WriteAllText(_logFilePath, json);
+                }
             }
             catch
             {
@@ -55,9 +58,12 @@ namespace TalleRia.Services
         /// </summary>
         public List<AuditLogEntry> GetLogs()
         {
-            var logsCopy = new List<AuditLogEntry>(_logs);
-            logsCopy.Reverse();
-            return logsCopy;
+            lock (_logs)
+            {
+                var logsCopy = new List<AuditLogEntry>(_logs);
+                logsCopy.Reverse();
+                return logsCopy;
+            }
         }
 
         /// <summary>
@@ -66,7 +72,10 @@ namespace TalleRia.Services
         /// </summary>
         public void ClearLogs()
         {
-            _logs.Clear();
+            lock (_logs)
+            {
+                _logs.Clear();
+            }
             try
             {
                 if (File.Exists(_logFilePath))
@@ -88,16 +97,19 @@ namespace TalleRia.Services
                 ErrorMessage = errorMessage
             };
 
-            _logs.Add(entry);
-            // Keeps the newest 1000 entries; RemoveAt(0) drops the oldest, because entries are
-            // appended in time order.
-            if (_logs.Count > 1000)
+            lock (_logs)
             {
-                _logs.RemoveAt(0);
+                _logs.Add(entry);
+                // Keeps the newest 1000 entries; RemoveAt(0) drops the oldest, because entries are
+                // appended in time order.
+                if (_logs.Count > 1000)
+                {
+                    _logs.RemoveAt(0);
+                }
             }
 
-            // The list is serialized on a pool thread while other calls may still add to it;
-            // SaveLogs swallows any resulting failure.
+            // The list is saved on a pool thread under the same lock as every change, so each
+            // save writes the whole list as it stands.
             await Task.Run(() => SaveLogs());
         }
     }

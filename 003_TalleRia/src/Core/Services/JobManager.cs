@@ -59,8 +59,7 @@ namespace TalleRia.Core.Services
             }
 
             string json = JsonSerializer.Serialize(jobs, new JsonSerializerOptions { WriteIndented = true });
-            // After three IOExceptions in a row the write is dropped with no exception, so callers
-            // cannot tell a save failed.
+            // Up to three attempts 100 ms apart; the third IOException reaches the caller.
             for (int i = 0; i < 3; i++)
             {
                 try
@@ -68,7 +67,7 @@ namespace TalleRia.Core.Services
                     File.WriteAllText(_jobsFilePath, json);
                     break;
                 }
-                catch (IOException)
+                catch (IOException) when (i < 2)
                 {
                     Thread.Sleep(100);
                 }
