@@ -150,8 +150,7 @@ namespace TalleRia.Services
         /// </summary>
         public static void ScheduleJob(ScheduledJob job, TimeSpan? maxTime = null)
         {
-            Trigger? jobTrigger = CreateTrigger(job.ScheduleData!);
-            CreateJob(job, jobTrigger, maxTime);
+            CreateJob(job, CreateTrigger(job.ScheduleData), maxTime);
         }
         /// <summary>
         /// Immediate jobs are registered without a trigger and started at once. Scheduled jobs are
@@ -214,11 +213,11 @@ namespace TalleRia.Services
             else
             {
                 // Any registration failure reaches the caller, which then knows no task exists.
-                CreateJobTaskInTaskSchedular(job, jobTrigger, maxTime);
+                CreateJobTaskInTaskScheduler(job, jobTrigger, maxTime);
             }
             
         }
-        private static void CreateJobTaskInTaskSchedular(ScheduledJob job, Trigger? jobTrigger, TimeSpan? maxTime)
+        private static void CreateJobTaskInTaskScheduler(ScheduledJob job, Trigger? jobTrigger, TimeSpan? maxTime)
         {
             try
             {
@@ -229,7 +228,7 @@ namespace TalleRia.Services
 
                     string backendExePath = GetBackendExePath();
                     td.Actions.Add(new ExecAction(backendExePath, $"--jobId {job.Id}"));
-                    td.Settings.Priority = System.Diagnostics.ProcessPriorityClass.High;
+                    td.Settings.Priority = ProcessPriorityClass.High;
 
                     // Use RunLevel.Highest to ensure elevation and allow SMB access
                     td.Principal.RunLevel = TaskRunLevel.Highest;
@@ -281,7 +280,7 @@ namespace TalleRia.Services
             {
                 // Start the backend executable directly instead of relying on
                 // Task Scheduler.
-                string backendExe = SchedulingService.GetBackendExePath();
+                string backendExe = GetBackendExePath();
                 if (!File.Exists(backendExe))
                 {
                     throw new FileNotFoundException("The backend executable was not found.", backendExe);
@@ -296,7 +295,7 @@ namespace TalleRia.Services
                 };
 
                 // Launch as a normal (non-elevated) process.
-                System.Diagnostics.Process.Start(startInfo);
+                Process.Start(startInfo);
             }
             catch (Exception ex)
             {
