@@ -19,7 +19,7 @@ namespace TalleRia
             // dialogs and handlers.
             if (!DesignerProperties.GetIsInDesignMode(this))
             {
-                var viewModel = new ViewModel.MainViewModel();
+                var viewModel = new MainViewModel();
                 // The view model asks the view for paths through these delegates; an empty string
                 // means the user cancelled.
                 viewModel.RequestFileBrowse = () =>
@@ -45,16 +45,16 @@ namespace TalleRia
                 {
                     // On opening settings both boxes are refilled, so they show the current keys
                     // even if they were edited while hidden.
-                    if (args.PropertyName == nameof(ViewModel.MainViewModel.IsSettingsVisible) && viewModel.IsSettingsVisible)
+                    if (args.PropertyName == nameof(MainViewModel.IsSettingsVisible) && viewModel.IsSettingsVisible)
                     {
                         AccessKeyBox.Password = viewModel.AccessKey ?? string.Empty;
                         SecretKeyBox.Password = viewModel.SecretAccessKey ?? string.Empty;
                     }
-                    else if (args.PropertyName == nameof(ViewModel.MainViewModel.AccessKey) && AccessKeyBox.Password != viewModel.AccessKey)
+                    else if (args.PropertyName == nameof(MainViewModel.AccessKey) && AccessKeyBox.Password != viewModel.AccessKey)
                     {
                         AccessKeyBox.Password = viewModel.AccessKey ?? string.Empty;
                     }
-                    else if (args.PropertyName == nameof(ViewModel.MainViewModel.SecretAccessKey) && SecretKeyBox.Password != viewModel.SecretAccessKey)
+                    else if (args.PropertyName == nameof(MainViewModel.SecretAccessKey) && SecretKeyBox.Password != viewModel.SecretAccessKey)
                     {
                         SecretKeyBox.Password = viewModel.SecretAccessKey ?? string.Empty;
                     }
@@ -62,7 +62,7 @@ namespace TalleRia
             }
         }
 
-        private void TextBox_TextChanged(object sender, TextChangedEventArgs e)
+        private void AccountIdBox_TextChanged(object sender, TextChangedEventArgs e)
         {
 
         }
@@ -70,7 +70,7 @@ namespace TalleRia
         /// <summary>
         /// Answering No cancels the close; any other result lets the window close.
         /// </summary>
-        private void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        private void Window_Closing(object sender, CancelEventArgs e)
         {
             if (MessageBox.Show("Are you sure you want to exit the application?", "Solrevo Cloudflare R2 Backup",
                     MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.No)
@@ -103,7 +103,7 @@ namespace TalleRia
         /// Pushes both boxes into the view model again, so it holds what is typed even if a change
         /// event was missed.
         /// </summary>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void SaveButton_Click(object sender, RoutedEventArgs e)
         {
             if (DataContext is MainViewModel vm)
             {

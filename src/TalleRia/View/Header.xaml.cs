@@ -99,7 +99,7 @@ namespace TalleRia.View
         /// </summary>
         private void AboutUs_Click(object sender, RoutedEventArgs e)
         {
-            Window parentWindow = Window.GetWindow((System.Windows.DependencyObject)sender);
+            Window parentWindow = Window.GetWindow((DependencyObject)sender);
             // Create About Us window
             AboutUsWindow aboutWindow = new AboutUsWindow();
             aboutWindow.Owner = parentWindow;  // Set the parent window (e.g., MainWindow)
@@ -139,12 +139,12 @@ namespace TalleRia.View
             try
             {
                 string url = ApplicationConfig.GetObject.GetToolObject().GetBuyLink();
-                ProcessStartInfo twitter = new ProcessStartInfo()
+                ProcessStartInfo startInfo = new ProcessStartInfo()
                 {
-                    FileName = $"{url}",
+                    FileName = url,
                     UseShellExecute = true
                 };
-                Process.Start(twitter);
+                Process.Start(startInfo);
                 return;
             } catch { }
         }
@@ -155,12 +155,12 @@ namespace TalleRia.View
             try
             {
                 string url = ApplicationConfig.GetObject.GetToolObject().GetContactLinks();
-                ProcessStartInfo twitter = new ProcessStartInfo()
+                ProcessStartInfo startInfo = new ProcessStartInfo()
                 {
-                    FileName = $"{url}",
+                    FileName = url,
                     UseShellExecute = true
                 };
-                Process.Start(twitter);
+                Process.Start(startInfo);
                 return;
             } catch { }
 
@@ -170,7 +170,7 @@ namespace TalleRia.View
         /// The request covers only the first module of the tool; if that lookup fails, the empty
         /// catch means no message is shown.
         /// </summary>
-        private void GenrateLicence_Click(object sender, RoutedEventArgs e)
+        private void GenerateLicence_Click(object sender, RoutedEventArgs e)
         {
 
             try
